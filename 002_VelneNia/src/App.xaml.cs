@@ -47,7 +47,7 @@ namespace VelneNia
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         private static extern IntPtr SendMessage(IntPtr hWnd, uint Msg, IntPtr wParam, ref COPYDATASTRUCT lParam);
 
-        [DllImport("user32.dll")]
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         private static extern IntPtr FindWindow(string? lpClassName, string lpWindowName);
 
         protected override void OnStartup(StartupEventArgs e)
@@ -71,11 +71,12 @@ namespace VelneNia
             };
 
             // === 先检测首个实例 ===
-            // 用 TryOpenExisting 检查是否已有实例
-            if (Mutex.TryOpenExisting(MutexName, out var existingMutex))
+            // 创建互斥体，createdNew 为 false 说明已有实例
+            _mutex = new Mutex(true, MutexName, out var createdNew);
+            if (!createdNew)
             {
                 Logger.Info("应用已在运行，激活现有实例或OBS", "OnStartup");
-                existingMutex.Dispose();
+                _mutex.Dispose();
                 ActivateExistingInstanceOrObs();
                 
                 // 如果有协议传入的推流码，通过 WM_COPYDATA 发送给现有实例
@@ -88,7 +89,6 @@ namespace VelneNia
                 return;
             }
 
-            _mutex = new Mutex(true, MutexName);
             Logger.Info("创建互斥体成功，首个实例", "OnStartup");
 
             Logger.Info("===== 应用启动（首个实例）=====", "OnStartup");
@@ -247,7 +247,7 @@ namespace VelneNia
             var pairs = query.Split('&');
             foreach (var pair in pairs)
             {
-                var kv = pair.Split('=');
+                var kv = pair.Split('=', 2);
                 if (kv.Length == 2 && kv[0] == key)
                 {
                     return WebUtility.UrlDecode(kv[1]);
