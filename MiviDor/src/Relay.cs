@@ -51,7 +51,7 @@ public sealed class Relay : IDisposable
     private static extern IntPtr GetSignalStatusPtr();
 
     [DllImport(DllName, EntryPoint = "IsSignalRetrying", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int GetSignalRetrying();
+    private static extern int NativeIsSignalRetrying();
 
     public static string? DllPath { get; set; }
 
@@ -61,7 +61,7 @@ public sealed class Relay : IDisposable
     public bool IsRunning => NativeIsRunning() != 0;
     public bool IsLive => NativeIsLive() != 0;
     public bool IsSignalConnected => NativeIsSignalConnected() != 0;
-    public bool IsSignalRetrying => GetSignalRetrying() != 0;
+    public bool IsSignalRetrying => NativeIsSignalRetrying() != 0;
 
     public int StreamSeconds => GetStreamStats();
     public int LatencyMs => GetLatency();
@@ -96,7 +96,7 @@ public sealed class Relay : IDisposable
         // DllPath must be set before the first call into any native function, since DllImport
         // binds "relay" on first use.
         if (!string.IsNullOrEmpty(DllPath))
-            LoadNativeLibrary(DllPath!);
+            LoadNativeLibrary(DllPath);
 
         // The native side receives a caller-owned ANSI copy that is freed when Start returns, so
         // it must copy the string if it keeps it.
